@@ -75,6 +75,8 @@ internal static class Program
         var port = (int)request["port"]!;
         if (port is < 1 or > 65535) return Error("invalid port");
         var enabled = (int)request["enabled"]! == 1;
+        // Read before anything changes, so a malformed request changes nothing.
+        int privacy = (int)request["privacy"]!, allowTls = (int)request["allowTls"]!, firewall = (int)request["firewall"]!;
         if ((int?)request["apply"] == 1)
         {
             if (!enabled)
@@ -94,9 +96,9 @@ internal static class Program
         }
         State["enabled"] = enabled ? 1 : 0;
         State["port"] = port;
-        State["privacy"] = (int)request["privacy"]!;
-        State["allowTls"] = (int)request["allowTls"]!;
-        State["firewall"] = (int)request["firewall"]!;
+        State["privacy"] = privacy;
+        State["allowTls"] = allowTls;
+        State["firewall"] = firewall;
         // No password in the request keeps the old one.
         _password = (string?)request["password"] ?? _password;
         Console.WriteLine($"SET: {State.ToJsonString()}, password {(_password == null ? "unset" : "set")}");
