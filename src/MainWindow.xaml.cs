@@ -194,8 +194,16 @@ public partial class MainWindow : Window
                 AllowTls = _snapshot.AllowTls == 1,
                 Firewall = _snapshot.Firewall,
             });
-            if (message != null) ServiceStatus.Text = message;
-            else EnabledBox.IsChecked = true;
+            if (message != null)
+            {
+                ServiceStatus.Text = message;
+            }
+            else
+            {
+                // The snapshot follows the change, as after Apply, since a later install hands it on.
+                _snapshot.Enabled = 1;
+                EnabledBox.IsChecked = true;
+            }
         }
 
         if (result?.ExitCode == 0)
